@@ -89,7 +89,7 @@ namespace Migrador
                 TypeProcess += MigratorErrorDescription;
                 DSLCommon.semaphore.ProviderDictionary.setValueDictionaryProcess(dataMigrate.guidempresa, TypeProcess, DSLCommon.semaphore.ProviderProcess.ProcessMigrate, processID);
                 DSLCommon.semaphore.ProviderLock.setProcessMigrate(guidCompany);
-                ContentManager.Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription,this);
+                Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription,this);
                 throw new Exception(MigratorErrorDescription);
             }
         }
@@ -98,40 +98,40 @@ namespace Migrador
         #region Metodos
         public bool installCommonDB()
         {
-            ContentManager.Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Ejecutando script in SQL...", this);
+            Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Ejecutando script in SQL...", this);
             try
             {
                 return new ScriptApplier.ScriptApplier(server, user, password, database).initInstallDB(); //Instalar scripts CommonDB
             }
             catch (Exception e)
             {
-                ContentManager.Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, e.Message, this);
+                Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, e.Message, this);
                 return false;
             }
         }
         //Validaciones
         private bool Validation_DatabaseConection(string guidProcess, string ConnectionString)
         {
-            ContentManager.Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Validacion de la conexion a la base de datos", this);
+            Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Validacion de la conexion a la base de datos", this);
             try
             {
                 if (Helper.CancellationHelper.getCancellation(guidProcess).parentTokenSource.Token.IsCancellationRequested)
                 {
-                    ContentManager.Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, "Migracion cancelada", this);
+                    Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, "Migracion cancelada", this);
                     return false;
                 }
               
                 if (String.IsNullOrEmpty(ConnectionString))
                 {
                     MigratorErrorDescription = "Connection String Inválido";
-                    ContentManager.Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
+                    Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
                     return false;
                 }
                 db = new DataAcces(ConnectionString);
                 if (!db.ConnectDB())
                 {
                     MigratorErrorDescription = "Migrador no puede conectarse a la base de datos";
-                    ContentManager.Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
+                    Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
                     return false;
                 }
                
@@ -140,7 +140,7 @@ namespace Migrador
             catch (Exception ex)
             {
                 MigratorErrorDescription = "Error en validaciones de base de datos : " + ex.Message;
-                ContentManager.Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
+                Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
                 return false;
             }
             finally
@@ -204,7 +204,7 @@ namespace Migrador
             }
             catch (Exception ex)
             {
-                ContentManager.Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);
+                Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);
             }
             finally
             {
@@ -224,7 +224,7 @@ namespace Migrador
             }
             catch (Exception ex)
             {
-                ContentManager.Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);
+                Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);
             }
             finally
             {
@@ -248,7 +248,7 @@ namespace Migrador
             }
             catch (Exception ex)
             {
-                ContentManager.Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);
+                Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);
             }
             finally
             {
@@ -271,7 +271,7 @@ namespace Migrador
             }
             catch (Exception ex)
             {
-                ContentManager.Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);
+                Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);
             }
             finally
             {
@@ -286,24 +286,24 @@ namespace Migrador
         /// </summary>
         private bool Validation_LuceneIndex(String LuceneIndex)
         {
-            ContentManager.Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Validación del índice de Lucene", this);
+            Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Validación del índice de Lucene", this);
             try
             {
                 if (String.IsNullOrEmpty(LuceneIndex))
                 {
                     MigratorErrorDescription = "La carpeta de Lucene esta vacía ";
-                    ContentManager.Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
+                    Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
                     return false;
                 }
                 if (!Directory.Exists(LuceneIndex))
                 {
                     MigratorErrorDescription = "La carpeta de Lucene no existe";
-                    ContentManager.Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
+                    Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
                     return false;
                 }
 
                 var dinfo = new DirectoryInfo(LuceneIndex).Name;
-                ISMbak = LuceneIndex + @"\ism.bak";
+                ISMbak = Path.Combine(LuceneIndex, "ism.bak");
 
 
                 // The folder name must be a Guid. It is parsed straight into the public Company
@@ -311,7 +311,7 @@ namespace Migrador
                 if (!Guid.TryParse(dinfo, out Company))
                 {
                     MigratorErrorDescription = "El índice de Lucene no es un tipo Guid";
-                    ContentManager.Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
+                    Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
                     return false;
                 }
 
@@ -320,16 +320,16 @@ namespace Migrador
                 if (!File.Exists(ISMbak))
                 {
                     MigratorErrorDescription = "El archivo ISM.bak no se encontró";
-                    ContentManager.Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
+                    Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
                     throw new Exception(MigratorErrorDescription);
                 }
 
                 // The docs subfolder is required because StartDocumentExtractor enumerates its XML
                 // files recursively.
-                if (!Directory.Exists(LuceneIndex + (@"\docs")))
+                if (!Directory.Exists(Path.Combine(LuceneIndex, "docs")))
                 {
                     MigratorErrorDescription = "La carpeta Docs de Lucene no existe";
-                    ContentManager.Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
+                    Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
                     return false;
                 }
                 return true;
@@ -338,14 +338,14 @@ namespace Migrador
             {
                
                 MigratorErrorDescription = "Error en validaciones del índice de Lucene : " + ex.Message;
-                ContentManager.Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
+                Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
                 return false;
             }
         }
 
         private bool validationRFC(string rfc,bool isRestore)
         {
-            ContentManager.Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Validacion del RFC",this);
+            Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Validacion del RFC",this);
             // A restore skips the RFC comparison. The non-short-circuit operator means the Equals
             // call still runs, so a null RFC would throw even when isRestore is true.
             if (RFCIndex.Equals(rfc) | isRestore)
@@ -354,7 +354,7 @@ namespace Migrador
             }
 
             MigratorErrorDescription = "El RFC no coincide con el índice a migrar";
-            ContentManager.Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
+            Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
             return false;
         }
         
@@ -365,7 +365,7 @@ namespace Migrador
         /// </summary>
         private string ChangeDB(String InitialCatalog)
         {
-            ContentManager.Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Cambiando la base de datos...", this);
+            Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Cambiando la base de datos...", this);
             if (db != null)
             {
                 db.DisonnectDB();
@@ -384,14 +384,14 @@ namespace Migrador
         /// </summary>
         private bool Validation_DBStructure(string guidProcess)
         {
-            ContentManager.Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Validando la estructura de la base de datos", this);
+            Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Validando la estructura de la base de datos", this);
             try
             {
                 var task =Helper.CancellationHelper.getCancellation(guidProcess);
                 string process = string.Empty;
                 if (task.parentTokenSource.Token.IsCancellationRequested)
                 {
-                    ContentManager.Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, "Migracion cancelada", this);
+                    Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, "Migracion cancelada", this);
                     return false;
                 }
 
@@ -407,13 +407,13 @@ namespace Migrador
                 if (!ExistsOwnerAndCompnay(guidProcess))
                 {
                     MigratorErrorDescription = "Error Insertando Nuevo Owner";
-                    ContentManager.Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
+                    Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
                     return false;
                 }
                 if (!ValidateCompanyStorages(guidProcess))
                 {
                     MigratorErrorDescription = "Error Validando ADD Company Storages";
-                    ContentManager.Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
+                    Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
                     return false;
                 }
                 return true;
@@ -422,7 +422,7 @@ namespace Migrador
             catch (Exception e)
             {               
                 MigratorErrorDescription = "Error Validation_DBStructure " + e.Message + " ";
-                ContentManager.Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
+                Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
                 return false;
             }
 
@@ -433,29 +433,29 @@ namespace Migrador
         /// </summary>
         private bool ExistsOwnerAndCompnay(string guidProcess)
         {
-            ContentManager.Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Validando el Owner y la empresa", this);
+            Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Validando el Owner y la empresa", this);
             try
             {
                 //Si fue cancelada la migración
                 if (Helper.CancellationHelper.getCancellation(guidProcess).parentTokenSource.Token.IsCancellationRequested)
                 {
-                    ContentManager.Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, "Migracion cancelada", this);
+                    Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, "Migracion cancelada", this);
                     return false;
                 }
                 if (!insertCompany())
                 {
-                    ContentManager.Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, "Error al registrar la empresa", this);
+                    Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, "Error al registrar la empresa", this);
                 }
                 if (!insertOwners())
                 {
-                    ContentManager.Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, "Error al registrar los owners del indice", this);
+                    Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, "Error al registrar los owners del indice", this);
                 }
                 return true;
             }
             catch (Exception ex)
             {              
                 MigratorErrorDescription = "Error Owner and Company Creation " + ex.Message;
-                ContentManager.Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
+                Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
                 return false;
             }
             finally
@@ -505,7 +505,7 @@ namespace Migrador
             {
                 
                 MigratorErrorDescription = "Error company Creation " + ex.Message;
-                ContentManager.Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
+                Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
                 insertValue = false;
             }
             finally
@@ -561,7 +561,7 @@ namespace Migrador
             catch (Exception ex)
             {                
                 MigratorErrorDescription = "Error owner creation " + ex.Message;
-                ContentManager.Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
+                Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
             }
             finally
             {
@@ -571,14 +571,14 @@ namespace Migrador
         }
         private bool executeSqlFiles(string nameFolder, string instance)
         {
-            ContentManager.Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Ejecutando script in SQL...", this);
+            Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Ejecutando script in SQL...", this);
             try
             {
                 return new ScriptApplier.ScriptApplier(server, user, password, database).ApplySqlScript(nameFolder, instance);
             }
             catch (Exception e)
             {
-                ContentManager.Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, e.Message, this);
+                Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, e.Message, this);
                 return false;
             }
         }
@@ -588,13 +588,13 @@ namespace Migrador
         //Se invoca el método para la creación del esquema: spCreateSchema
         private bool ValidateCompanyStorages(string guidProcess)
         {
-            ContentManager.Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Validando el almacenamiento de la empresa", this);
+            Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Validando el almacenamiento de la empresa", this);
             try
             {
                 //Si la migración es cancelada Salimos.
                 if (Helper.CancellationHelper.getCancellation(guidProcess).parentTokenSource.Token.IsCancellationRequested)
                 {
-                    ContentManager.Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, "Migracion cancelada", this);
+                    Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, "Migracion cancelada", this);
                     return false;
                 }
                 // createSchema swallows its own errors. A failed schema creation only shows up
@@ -606,25 +606,25 @@ namespace Migrador
                 if (!executeSqlFiles("DocumentMetadata", DB_DocumentsMetadata))
                 {
                     MigratorErrorDescription = "Error Creating DocumentContent Schema";
-                    ContentManager.Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
+                    Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
                     return false;
                 }
                 if (!executeSqlFiles("Content", DB_DocumentsContent))
                 {
                     MigratorErrorDescription = "Error Creating DocumentContent Schema";
-                    ContentManager.Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
+                    Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
                     return false;
                 }
                 if (!executeSqlFiles("Content", DB_OthersContent))
                 {
                     MigratorErrorDescription = "Error Creating DocumentContent Schema";
-                    ContentManager.Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
+                    Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
                     return false;
                 }
                 if (!executeSqlFiles("DocumentMetadata", DB_OthersMetadata))
                 {
                     MigratorErrorDescription = "Error Creating DocumentContent Schema";
-                    ContentManager.Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
+                    Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
                     return false;
                 }
 
@@ -636,13 +636,13 @@ namespace Migrador
             catch (SqlException ex)
             {              
                 MigratorErrorDescription = "Error por cancelacion de la migracion " + ex.Message ;
-                ContentManager.Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
+                Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
                 return false;
             }
             catch (Exception ex)
             {             
                 MigratorErrorDescription = ex.Message.Contains("System.Data.SqlClient.SqlException") == true ? "Error en el proceso de migracion" + ex.Message : "Error Creating CreateSchema Procedure on Master " + ex.Message;
-                ContentManager.Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
+                Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
                 return false;
             }
             finally
@@ -672,7 +672,7 @@ namespace Migrador
             catch (Exception ex)
             {               
                 MigratorErrorDescription = "Error al crear los esquemas de las base de datos " + ex.Message;
-                ContentManager.Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
+                Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
             }
             finally
             {
@@ -701,7 +701,7 @@ namespace Migrador
             }
             catch (Exception ex)
             {               
-                ContentManager.Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);
+                Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);
             }
             finally
             {
@@ -715,7 +715,7 @@ namespace Migrador
         private void StartMigration(string guidProcess,Boolean isSrcBackup)
         {
             string TypeProcess = "0|0|0|||";
-            ContentManager.Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Inicia la migracion", this);
+            Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Inicia la migracion", this);
             try
             {
                 #region Dictionarys            
@@ -725,7 +725,7 @@ namespace Migrador
                     // This throw goes straight to the outer OperationCanceledException catch,
                     // which publishes the status and releases the lock.
                     taskResult.parentTokenSource.Token.ThrowIfCancellationRequested();
-                    ContentManager.Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, "Migracion cancelada", this);
+                    Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, "Migracion cancelada", this);
                 }
                 #endregion
 
@@ -737,7 +737,7 @@ namespace Migrador
                     TypeProcess += MigratorErrorDescription;
                     DSLCommon.semaphore.ProviderDictionary.setValueDictionaryProcess(guidCompany, TypeProcess, DSLCommon.semaphore.ProviderProcess.ProcessMigrate, guidProcess);
                     DSLCommon.semaphore.ProviderLock.setProcessMigrate(guidCompany);
-                    ContentManager.Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
+                    Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
                     throw new Exception(MigratorErrorDescription);
                 }
                 if (!Validation_DBStructure(guidProcess))
@@ -745,7 +745,7 @@ namespace Migrador
                     TypeProcess += MigratorErrorDescription;
                     DSLCommon.semaphore.ProviderDictionary.setValueDictionaryProcess(guidCompany, TypeProcess, DSLCommon.semaphore.ProviderProcess.ProcessMigrate, guidProcess);
                     DSLCommon.semaphore.ProviderLock.setProcessMigrate(guidCompany);
-                    ContentManager.Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
+                    Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
                     throw new Exception(MigratorErrorDescription);
                 }
                 else { 
@@ -769,31 +769,31 @@ namespace Migrador
                     // link documents that the extractor has already inserted.
                     setRelationDocs();
 
-                    ContentManager.Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Incia el proceso para encripción de certificados", this);
+                    Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Incia el proceso para encripción de certificados", this);
 
                     // Keys are read completely before any update, so the reader is closed before
                     // the update statements reuse the connection.
                     Dictionary<Guid, string> certificates = getCertificates();
                     updateCertificates(certificates);
-                    ContentManager.Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Termina el proceso para encripción de certificados", this);
+                    Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Termina el proceso para encripción de certificados", this);
                     setReportAdvance(guidProcess);
                     // On success TypeProcess has nothing appended, and publishing it before
                     // releasing the lock marks the run as finished without error.
                     DSLCommon.semaphore.ProviderDictionary.setValueDictionaryProcess(guidCompany, TypeProcess, DSLCommon.semaphore.ProviderProcess.ProcessMigrate, guidProcess);
                     DSLCommon.semaphore.ProviderLock.setProcessMigrate(guidCompany);
-                    ContentManager.Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Termina el proceso de migracion de documentos", this);
+                    Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Termina el proceso de migracion de documentos", this);
                     Helper.CancellationHelper.removeCancellation(guidProcess);
 
                 }
                 catch (AggregateException ex)
                 {
-                    ContentManager.Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);
+                    Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);
                     DSLCommon.semaphore.ProviderDictionary.setValueDictionaryProcess(guidCompany, TypeProcess, DSLCommon.semaphore.ProviderProcess.ProcessMigrate, guidProcess);
                     DSLCommon.semaphore.ProviderLock.setProcessMigrate(guidCompany);
                 }
                 catch (Exception ex)
                 {
-                    ContentManager.Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name,ex.Message, this);
+                    Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name,ex.Message, this);
                     DSLCommon.semaphore.ProviderDictionary.setValueDictionaryProcess(guidCompany, TypeProcess, DSLCommon.semaphore.ProviderProcess.ProcessMigrate, guidProcess);
                     DSLCommon.semaphore.ProviderLock.setProcessMigrate(guidCompany);
                 }
@@ -807,18 +807,18 @@ namespace Migrador
             {
                 DSLCommon.semaphore.ProviderDictionary.setValueDictionaryProcess(guidCompany, TypeProcess, DSLCommon.semaphore.ProviderProcess.ProcessMigrate, guidProcess);
                 DSLCommon.semaphore.ProviderLock.setProcessMigrate(guidCompany);
-                ContentManager.Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);
+                Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);
             }
             catch (Exception ex)
             {
                 DSLCommon.semaphore.ProviderDictionary.setValueDictionaryProcess(guidCompany, TypeProcess, DSLCommon.semaphore.ProviderProcess.ProcessMigrate, guidProcess);
                 DSLCommon.semaphore.ProviderLock.setProcessMigrate(guidCompany);
-                ContentManager.Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);
+                Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);
             }
         }
         private void setRelationDocs()
         {
-            ContentManager.Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Incia el proceso para generar las asociaciones de los documentos", this);
+            Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Incia el proceso para generar las asociaciones de los documentos", this);
             try
             {                
                 db.ConnectionString = ChangeDB(DB_OthersMetadata);
@@ -826,14 +826,14 @@ namespace Migrador
             }
             catch (Exception ex)
             {
-                ContentManager.Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);
+                Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);
             }
             finally
             {
                 db.DisonnectDB();
                 db.Dispose();
             }
-            ContentManager.Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Termina el proceso para generar las asociaciones de los documentos", this);
+            Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Termina el proceso para generar las asociaciones de los documentos", this);
         }
         /// <summary>
         /// Reads certificate id and key pairs. A duplicate or non-Guid id throws out of Add, and
@@ -853,7 +853,7 @@ namespace Migrador
             }
             catch (Exception ex)
             {
-                ContentManager.Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);
+                Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);
             }
             finally
             {
@@ -889,7 +889,7 @@ namespace Migrador
             }
             catch (Exception ex)
             {                
-                ContentManager.Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);
+                Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);
             }
             finally
             {
@@ -900,7 +900,7 @@ namespace Migrador
         }
         private void XMLControlLog(string processID, int count)
         {
-            ContentManager.Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Incia el XMLControl Log", this);
+            Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Incia el XMLControl Log", this);
             // Uses its own DataAcces, but ChangeDB still closes the shared db connection as a side
             // effect.
             DataAcces dbDirectory = new DataAcces("");
@@ -913,7 +913,7 @@ namespace Migrador
             }
             catch (Exception ex)
             {                
-                ContentManager.Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);
+                Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);
             }
             finally
             {
@@ -928,7 +928,7 @@ namespace Migrador
         /// </summary>
         public void Migrate(String guidProcess, bool isSrcBackup = false)
         {            
-            ContentManager.Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Incia el hilo para la migracion",this);
+            Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Incia el hilo para la migracion",this);
             // guidProcess must be a valid Guid string, or this constructor throws before anything
             // is registered.
             IDProcess = new Guid(guidProcess);
@@ -950,7 +950,7 @@ namespace Migrador
                 Entities.CancellationEntity task = Helper.CancellationHelper.getCancellation(guidProcess);
                 if(task == null)
                 {
-                    ContentManager.Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, "No existe ningun registro de Threads con el GUID process", this);
+                    Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, "No existe ningun registro de Threads con el GUID process", this);
                     return false;
                 }
                 var processmigration = ChangeDB("DB_Directory");
@@ -961,7 +961,7 @@ namespace Migrador
             }
             catch (Exception ex)
             {
-                ContentManager.Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);
+                Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);
             }
             return false;
         }
@@ -974,7 +974,7 @@ namespace Migrador
             List<String> allfiles = Directory.EnumerateFiles(Path.Combine(indexPath, "docs"), "*.XML", System.IO.SearchOption.AllDirectories).ToList(); ;            
             if (allfiles.Count() == 0)
             {
-                ContentManager.Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "No existen archivos en el indice", this);
+                Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "No existen archivos en el indice", this);
                 setReportAdvance(processID);
                 return;
             }
@@ -996,7 +996,7 @@ namespace Migrador
             int insertedFilesCount = items.Count;
             if (task == null)
             {
-                ContentManager.Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, "No existe ningun registro de Threads con el ProcessID", this);
+                Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, "No existe ningun registro de Threads con el ProcessID", this);
                 return;
             }
             setReportAdvance(processID);
@@ -1022,7 +1022,7 @@ namespace Migrador
             }
             catch (OperationCanceledException ex)
             {
-                ContentManager.Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);
+                Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);
             }
         }
         private void logFileCount(int totalFiles,int insertedFiles){
@@ -1031,13 +1031,13 @@ namespace Migrador
             DataTable ret = db.ExecProcWithResult("spGetTypeDocuments");
             if (ret.Rows.Count > 0)
             {
-                ContentManager.Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Total de documentos: "+ totalFiles +"\nDocumentos parseados correctamente:"+insertedFiles, this);
+                Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Total de documentos: "+ totalFiles +"\nDocumentos parseados correctamente:"+insertedFiles, this);
                 var message = new StringBuilder();
                 foreach(DataRow row in ret.Rows) {
                     message.Append("\n"+row["TYPE"].ToString().ToUpper()+": ");
                     message.Append(row["Total"].ToString());
                 }
-                ContentManager.Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, message.ToString(), this);
+                Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, message.ToString(), this);
             }
         }
         /// <summary>
@@ -1055,7 +1055,7 @@ namespace Migrador
             }
             catch (Exception ex)
             {                
-                ContentManager.Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);
+                Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);
             }
             finally
             {
@@ -1072,7 +1072,7 @@ namespace Migrador
         /// </summary>
         private bool validateISMBak(String restoreGuid, Boolean isSrcBackup, bool isRestore = false)
         {
-            ContentManager.Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Validacion el archivo IsmBak", this);
+            Common.LoggerMessage<Migrador>.loggerInfo(System.Reflection.MethodBase.GetCurrentMethod().Name, "Validacion el archivo IsmBak", this);
             Helper.ISMBakHelper ismHelper;
             string pathISMbak = ISMbak;
             try
@@ -1129,7 +1129,7 @@ namespace Migrador
             catch (Exception ex)
             {
                 MigratorErrorDescription = "Error on ISM.bak file validation" + ex.Message;
-                ContentManager.Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
+                Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, MigratorErrorDescription, this);
                 return false;
             }
         }

@@ -1,4 +1,4 @@
-using DSLCommon.ErrorHandling;
+using Migrador.Common;
 using Migrador.Entities;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-using ContentManager.Common;
+using Migrador.Common;
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;

@@ -42,11 +42,11 @@ namespace Migrador.Helper
                     if (reader.IsStartElement() && reader.LocalName.Equals("text"))
                     {
                         // ReadInnerXml leaves the reader on the node after the element; the
-                        // following Read takes that node's text as the code.
+                        // following Read takes that node's text as the value.
                         string codeTag = reader.ReadInnerXml();
                         reader.MoveToContent();
                         reader.Read();
-                        result.Add(new { CodeTag = reader.Value, NameTag = codeTag });
+                        result.Add(new { key = codeTag, value = reader.Value });
                     }
                 }
                 return result;
@@ -125,7 +125,7 @@ namespace Migrador.Helper
 
                         reader.Read();
                         string value2 = reader.Value;
-                        result.Add(new { name, guid, value, read, value2 });
+                        result.Add(new { application = name, guidOwner = guid, type = value, read, write = value2 });
                     }
                 }                
                 return result;
