@@ -107,11 +107,11 @@ namespace Migrador.Tests
             string instance = Sample.copy(company, company);
             Assert.Equal("0|0|0|||", Sample.migrate(instance, company, Guid.NewGuid().ToString()));
 
-            Migrador migrador = new Migrador(new InputDataMigrate { guidempresa = company }, instance, processID);
-            migrador.Migrate(processID);
-            Assert.True(migrador.cancelMigrate(company, processID));
+            new Migrador(new InputDataMigrate { guidempresa = company }, instance, processID).Migrate(processID);
+            // The host cancels from a request of its own, through another instance.
+            Assert.True(new Migrador().cancelMigrate(company, processID));
             Assert.DoesNotContain(Sample.query("DB_Directory", "SELECT guid_company FROM companies"), row => row["guid_company"] == company);
-            Assert.False(migrador.cancelMigrate(company, Guid.NewGuid().ToString()));
+            Assert.False(new Migrador().cancelMigrate(company, Guid.NewGuid().ToString()));
         }
 
         [Fact]
