@@ -162,13 +162,13 @@ namespace Migrador
                     // The command runs sqltext, which replaces the QueryText passed to the
                     // constructor, so the QueryText property has no effect on what runs.
                     cmd.CommandText = sqltext;
-                    SqlDataReader dr = cmd.ExecuteReader();
+                    using SqlDataReader dr = cmd.ExecuteReader();
                     
                     while (dr.Read())
                     {
                         // Each row overwrites id, so only the first column of the last row is
                         // returned, and 0 if there are no rows. The value is parsed from its text
-                        // form, so a NULL or non-integer value throws.
+                        // form, so a NULL or non-integer value throws; the reader is still closed.
                         id = Int32.Parse(dr[0].ToString());
                     }
                     dr.Close();
@@ -253,6 +253,7 @@ namespace Migrador
             }
             catch (Exception e)
             {
+                CleanProcedureParameterList();
                 SetErrorDB(e);
             }
         }
@@ -288,6 +289,7 @@ namespace Migrador
             }
             catch (Exception e)
             {
+                CleanProcedureParameterList();
                 SetErrorDB(e);
                 return null;
             }
@@ -347,6 +349,7 @@ namespace Migrador
             }
             catch (Exception e)
             {
+                CleanProcedureParameterList();
                 SetErrorDB(e);
                 return false;
             }
@@ -386,6 +389,7 @@ namespace Migrador
             }
             catch (Exception e)
             {
+                CleanProcedureParameterList();
                 SetErrorDB(e);
             }
             return dt;

@@ -428,8 +428,8 @@ namespace Migrador
 
         }
         /// <summary>
-        /// Failures in insertCompany or insertOwners are only logged, and the method still returns
-        /// true. It returns false only on cancellation or an exception raised here.
+        /// A failed insertCompany returns false. A descriptor without owners is only logged, and the
+        /// method still returns true. It also returns false on cancellation or an exception raised here.
         /// </summary>
         private bool ExistsOwnerAndCompnay(string guidProcess)
         {
@@ -445,6 +445,7 @@ namespace Migrador
                 if (!insertCompany())
                 {
                     Common.LoggerMessage<Migrador>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, "Error al registrar la empresa", this);
+                    return false;
                 }
                 if (!insertOwners())
                 {
@@ -649,7 +650,7 @@ namespace Migrador
             {
                 db.DisonnectDB();
                 db.Dispose();
-                Recordset.Close();
+                Recordset?.Close();
             }
         }
         /// <summary>
@@ -763,6 +764,9 @@ namespace Migrador
                     Helper.CancellationHelper.getCancellation(guidProcess);
                     if (taskResult.parentTokenSource.Token.IsCancellationRequested)
                     {
+                        DSLCommon.semaphore.ProviderDictionary.setValueDictionaryProcess(guidCompany, TypeProcess, DSLCommon.semaphore.ProviderProcess.ProcessMigrate, guidProcess);
+                        DSLCommon.semaphore.ProviderLock.setProcessMigrate(guidCompany);
+                        Helper.CancellationHelper.removeCancellation(guidProcess);
                         return;
                     }
                     // Document relations are built only after all files are parsed, because they
@@ -788,12 +792,14 @@ namespace Migrador
                 catch (AggregateException ex)
                 {
                     Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);
+                    TypeProcess += ex.Message;
                     DSLCommon.semaphore.ProviderDictionary.setValueDictionaryProcess(guidCompany, TypeProcess, DSLCommon.semaphore.ProviderProcess.ProcessMigrate, guidProcess);
                     DSLCommon.semaphore.ProviderLock.setProcessMigrate(guidCompany);
                 }
                 catch (Exception ex)
                 {
                     Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name,ex.Message, this);
+                    TypeProcess += ex.Message;
                     DSLCommon.semaphore.ProviderDictionary.setValueDictionaryProcess(guidCompany, TypeProcess, DSLCommon.semaphore.ProviderProcess.ProcessMigrate, guidProcess);
                     DSLCommon.semaphore.ProviderLock.setProcessMigrate(guidCompany);
                 }
@@ -811,6 +817,8 @@ namespace Migrador
             }
             catch (Exception ex)
             {
+                // A failed validation throws the description that TypeProcess already holds.
+                TypeProcess = "0|0|0|||" + ex.Message;
                 DSLCommon.semaphore.ProviderDictionary.setValueDictionaryProcess(guidCompany, TypeProcess, DSLCommon.semaphore.ProviderProcess.ProcessMigrate, guidProcess);
                 DSLCommon.semaphore.ProviderLock.setProcessMigrate(guidCompany);
                 Common.LoggerMessage<Migrador>.loggerCritical(System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message, this);

@@ -61,8 +61,7 @@ namespace Migrador.Extractor
         }
 
         /// <summary>
-        /// Returns true only when metadata was inserted with result 2. Content-write failures are
-        /// logged but still return true.
+        /// Returns true only when metadata was inserted with result 2 and the content was written.
         /// </summary>
         public bool parseDocument(string pathFile)
         {
@@ -138,6 +137,7 @@ namespace Migrador.Extractor
                     if (!contentStorage.writeContentDoc(_guidCompany, guidDoc, originalName, ms, myType.ToString(), timeStamp))
                     {
                         LoggerMessage<DocumentExtractor>.loggerError(System.Reflection.MethodBase.GetCurrentMethod().Name, string.Format("Error en la empresa: {0} con el contenido del documento: {1}", _guidCompany, originalName), this);
+                        return false;
                     }
                     return true;
                 }

@@ -20,9 +20,9 @@ namespace Migrador.Helper
         public static CancellationEntity getCancellation(string processID)
         {
             CancellationEntity cancel = null;
-            // An unknown id is added with a null value and null is returned, so later
-            // setCancellation calls for that id will not replace the null.
-            return listCancellation.GetOrAdd(processID.ToUpper(), cancel);
+            // An unknown id answers null and is not added, so a later setCancellation registers it.
+            listCancellation.TryGetValue(processID.ToUpper(), out cancel);
+            return cancel;
         }
 
         public static bool removeCancellation(string processID)

@@ -3,6 +3,7 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using DSLCommon.Parameters;
 using DSLCommon.semaphore;
 using DSLCommon.SQLStorage;
@@ -84,6 +85,11 @@ namespace Migrador.Tests
             Assert.Equal("22222222-2222-4222-8222-222222222222 33333333-3333-4333-8333-333333333333", relation["guid"] + " " + relation["related_guid"]);
             Assert.Contains(Sample.query($"other_{c}_metadata", "SELECT file_name FROM migradorlog"), row => row["file_name"].EndsWith("roto.XML"));
             Assert.False(Directory.Exists(Path.Combine(sample.instance, c + "_SQL")));
+
+            // Without its synchronized date the company cannot be registered, and the migration stops.
+            string unsynced = Guid.NewGuid().ToString(), instance = Sample.copy(unsynced, unsynced), descriptor = Path.Combine(instance, unsynced, "ism.bak");
+            File.WriteAllText(descriptor, File.ReadAllText(descriptor).Replace("<synchronized>2026-01-10T08:00:00</synchronized>", ""));
+            Assert.Equal("0|0|0|||Error Insertando Nuevo Owner", Sample.migrate(instance, unsynced, Guid.NewGuid().ToString()));
         }
 
         [Fact]
@@ -104,14 +110,23 @@ namespace Migrador.Tests
         public void cancelMigrate_cancelsARunningMigration()
         {
             string company = Guid.NewGuid().ToString(), processID = Guid.NewGuid().ToString();
-            string instance = Sample.copy(company, company);
-            Assert.Equal("0|0|0|||", Sample.migrate(instance, company, Guid.NewGuid().ToString()));
+            string instance = Sample.copy(company, company), docs = Path.Combine(instance, company, "docs");
+            for (int i = 0; i < 400; i++)
+            {
+                File.Copy(Path.Combine(docs, "2026", "01", "factura.XML"), Path.Combine(docs, $"copia{i}.XML"));
+            }
 
             new Migrador(new InputDataMigrate { guidempresa = company }, instance, processID).Migrate(processID);
-            // The host cancels from a request of its own, through another instance.
+            for (int i = 0; i < 6000 && !Sample.query("DB_Directory", "SELECT guid_process, status FROM processcontrol").Any(row => row["guid_process"] == processID && row["status"] == "Migrate"); i++)
+            {
+                Thread.Sleep(20);
+            }
+            // The host cancels from a request of its own, through another instance, while documents are extracted.
             Assert.True(new Migrador().cancelMigrate(company, processID));
             Assert.DoesNotContain(Sample.query("DB_Directory", "SELECT guid_company FROM companies"), row => row["guid_company"] == company);
-            Assert.False(new Migrador().cancelMigrate(company, Guid.NewGuid().ToString()));
+            Assert.Equal("0|0|0|||", Sample.status(processID));
+            Assert.True(ProviderLock.getProcessMigrate(company));
+            Assert.False(new Migrador().cancelMigrate(company, processID));
         }
 
         [Fact]

@@ -51,7 +51,7 @@ namespace Migrador.Tests
         }
 
         [Fact]
-        public void cancellationHelper_keepsTheFirstEntry_andAnswersNullForAnUnknownId()
+        public void cancellationHelper_keepsTheFirstEntry_andRegistersAnIdAskedForBefore()
         {
             string id = Guid.NewGuid().ToString(), unknown = Guid.NewGuid().ToString();
             CancellationEntity first = new CancellationEntity();
@@ -60,8 +60,9 @@ namespace Migrador.Tests
             Assert.Same(first, CancellationHelper.getCancellation(id));
 
             Assert.Null(CancellationHelper.getCancellation(unknown));
-            CancellationHelper.setCancellation(unknown, new CancellationEntity());
-            Assert.Null(CancellationHelper.getCancellation(unknown));
+            CancellationEntity later = new CancellationEntity();
+            CancellationHelper.setCancellation(unknown, later);
+            Assert.Same(later, CancellationHelper.getCancellation(unknown));
             Assert.True(CancellationHelper.removeCancellation(id));
             Assert.False(CancellationHelper.removeCancellation(id));
         }
